@@ -1,0 +1,28 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+// The tests share the engine's static scene and the fixed port 6062.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+static class Play
+{
+    public static void Frames(int count, params string[] keys)
+    {
+        Input.Hold(keys);
+        for (int i = 0; i < count; i++)
+            Engine.Step(1f / 60f);
+        Input.Hold();
+    }
+
+    /// <summary>Steps frames, giving the network a moment between them, until done or ten seconds pass.</summary>
+    public static void Until(Func<bool> done, params string[] keys)
+    {
+        Input.Hold(keys);
+        for (var watch = Stopwatch.StartNew(); !done() && watch.ElapsedMilliseconds < 10000; Thread.Sleep(1))
+            Engine.Step(1f / 60f);
+        Input.Hold();
+    }
+}
