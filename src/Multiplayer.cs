@@ -155,9 +155,8 @@ public class Multiplayer : MonoBehaviour
                                 string username = Environment.UserName;
 
                                 nameMsg.Add(205);
-                                // The length byte counts characters while the bytes written are
-                                // UTF-8, so the two differ for non-ASCII names.
-                                nameMsg.Add((byte)username.Length);
+                                // The length byte counts the UTF-8 bytes written, not characters.
+                                nameMsg.Add((byte)Encoding.UTF8.GetByteCount(username));
                                 nameMsg.AddRange(Encoding.UTF8.GetBytes(username));
 
                                 // Outgoing packets use a single leading length byte counting the

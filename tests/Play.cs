@@ -17,12 +17,14 @@ static class Play
         Input.Hold();
     }
 
-    /// <summary>Steps frames, giving the network a moment between them, until done or ten seconds pass.</summary>
+    /// <summary>Steps frames, giving the network a moment between them, until done; fails after ten seconds.</summary>
     public static void Until(Func<bool> done, params string[] keys)
     {
         Input.Hold(keys);
-        for (var watch = Stopwatch.StartNew(); !done() && watch.ElapsedMilliseconds < 10000; Thread.Sleep(1))
+        bool reached;
+        for (var watch = Stopwatch.StartNew(); !(reached = done()) && watch.ElapsedMilliseconds < 10000; Thread.Sleep(1))
             Engine.Step(1f / 60f);
         Input.Hold();
+        Assert.True(reached, "timed out");
     }
 }
