@@ -17,7 +17,26 @@ public class MultiplayerTests : IDisposable
         Console.SetOut(console);
     }
 
-    public void Dispose() => Engine.Quit();
+    GameServer server;
+    TcpListener listener;
+
+    public void Dispose()
+    {
+        Engine.Quit();
+        server?.Stop();
+        listener?.Stop();
+    }
+
+    /// <summary>The test speaks for the server: the game connects to it.</summary>
+    NetworkStream AcceptTheGame()
+    {
+        listener = new TcpListener(IPAddress.Loopback, 6062);
+        listener.Start();
+        level.Multiplayer.TryConnect();
+        TcpClient game = listener.AcceptTcpClient();
+        Until(() => level.Multiplayer.Connected);
+        return game.GetStream();
+    }
 
     static byte[] Sent(params byte[] packet) => packet.Prepend((byte)packet.Length).ToArray();
 
@@ -35,50 +54,43 @@ public class MultiplayerTests : IDisposable
     [Fact]
     public void PlaysWithAnotherClientThroughTheServer()
     {
-        var server = new GameServer();
+        server = new GameServer();
         server.Start();
-        try
-        {
-            level.Multiplayer.TryConnect();
-            Until(() => console.ToString().Contains("Successfully connected!"));
-            Assert.Equal("Connected: True\nConnected clients: 0", level.Multiplayer.dbg.text);
+        level.Multiplayer.TryConnect();
+        Until(() => console.ToString().Contains("Successfully connected!"));
+        Assert.Equal("Connected: True\nConnected clients: 0", level.Multiplayer.dbg.text);
 
-            using var other = new TcpClient("localhost", 6062);
-            NetworkStream stream = other.GetStream();
-            stream.Write(Sent(204, 2));
-            Assert.Equal(new byte[] { 205, 15 }, Receive(stream, 205));
-            stream.Write(Sent(GameServer.Packet(205, GameServer.Text("jürgen"))));
-            Assert.Equal(1, BitConverter.ToInt32(Receive(stream, 207), 1));
+        using var other = new TcpClient("localhost", 6062);
+        NetworkStream stream = other.GetStream();
+        stream.Write(Sent(204, 2));
+        Assert.Equal(new byte[] { 205, 15 }, Receive(stream, 205));
+        stream.Write(Sent(GameServer.Packet(205, GameServer.Text("jürgen"))));
+        Assert.Equal(1, BitConverter.ToInt32(Receive(stream, 207), 1));
 
-            // The game's state reaches the other client, and its death once.
-            byte[] gameState = Receive(stream, 61);
-            Assert.Equal(0f, BitConverter.ToSingle(gameState, 2 + gameState[1]));
-            level.Player.transform.position = new Vector2(8f, -11f);
-            Receive(stream, 63);
-            Assert.Equal(61, Receive(stream, 61, 63)[0]);
+        // The game's state reaches the other client, and its death once.
+        byte[] gameState = Receive(stream, 61);
+        Assert.Equal(0f, BitConverter.ToSingle(gameState, 2 + gameState[1]));
+        level.Player.transform.position = new Vector2(8f, -11f);
+        Receive(stream, 63);
+        Assert.Equal(61, Receive(stream, 61, 63)[0]);
 
-            byte[] state = GameServer.Packet(114, BitConverter.GetBytes(1.5f), BitConverter.GetBytes(0.25f), new byte[7], new byte[] { 1 });
-            stream.Write(Sent(state));
-            Until(() => MPRenderer.ClientCount == 1);
-            Assert.Contains("Sound: Remote Player jump", console.ToString());
-            GameObject remote = level.Renderer.Players.Values.Single();
-            Assert.Equal(new Vector3(1.5f, 0.25f, 0f), remote.transform.position);
-            Assert.Equal("jürgen", remote.GetComponent<PlayerAnimator>().MPUsername.text);
+        byte[] state = GameServer.Packet(114, BitConverter.GetBytes(1.5f), BitConverter.GetBytes(0.25f), new byte[7], new byte[] { 1 });
+        stream.Write(Sent(state));
+        Until(() => MPRenderer.ClientCount == 1);
+        Assert.Contains("Sound: Remote Player jump", console.ToString());
+        GameObject remote = level.Renderer.Players.Values.Single();
+        Assert.Equal(new Vector3(1.5f, 0.25f, 0f), remote.transform.position);
+        Assert.Equal("jürgen", remote.GetComponent<PlayerAnimator>().MPUsername.text);
 
-            stream.Write(Sent(GameServer.Packet(125, BitConverter.GetBytes(2f), BitConverter.GetBytes(0.25f), new byte[] { 1 })));
-            Until(() => !remote.activeSelf);
-            Assert.Contains("Sound: Remote Player hazard", console.ToString());
-            stream.Write(Sent(state));
-            Until(() => remote.activeSelf);
+        stream.Write(Sent(GameServer.Packet(125, BitConverter.GetBytes(2f), BitConverter.GetBytes(0.25f), new byte[] { 1 })));
+        Until(() => !remote.activeSelf);
+        Assert.Contains("Sound: Remote Player hazard", console.ToString());
+        stream.Write(Sent(state));
+        Until(() => remote.activeSelf);
 
-            other.Close();
-            Until(() => MPRenderer.ClientCount == 0);
-            Assert.DoesNotContain(remote, Engine.Objects);
-        }
-        finally
-        {
-            server.Stop();
-        }
+        other.Close();
+        Until(() => MPRenderer.ClientCount == 0);
+        Assert.DoesNotContain(remote, Engine.Objects);
     }
 
     [Fact]
@@ -93,47 +105,24 @@ public class MultiplayerTests : IDisposable
     [Fact]
     public void RefusalIsLoggedAndClosesTheConnection()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 6062);
-        listener.Start();
-        try
-        {
-            level.Multiplayer.TryConnect();
-            using TcpClient game = listener.AcceptTcpClient();
-            Until(() => level.Multiplayer.Connected);
-            game.GetStream().Write(Frame(GameServer.Packet(0, GameServer.Text("Too old"))));
-            Until(() => !level.Multiplayer.Connected);
-            Assert.Contains("Too old", console.ToString());
-        }
-        finally
-        {
-            listener.Stop();
-        }
+        AcceptTheGame().Write(Frame(GameServer.Packet(0, GameServer.Text("Too old"))));
+        Until(() => !level.Multiplayer.Connected);
+        Assert.Contains("Too old", console.ToString());
     }
 
     [Fact]
     public void BadPacketsAreDroppedAndTheNextOnesStillRead()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 6062);
-        listener.Start();
-        try
-        {
-            level.Multiplayer.TryConnect();
-            using TcpClient game = listener.AcceptTcpClient();
-            NetworkStream stream = game.GetStream();
-            byte[] User(string id, string name) => Frame(GameServer.Packet(202, GameServer.Text(id), GameServer.Text(name)));
+        NetworkStream stream = AcceptTheGame();
+        byte[] User(string id, string name) => Frame(GameServer.Packet(202, GameServer.Text(id), GameServer.Text(name)));
 
-            // A bad length drops the rest of its chunk.
-            stream.Write(BitConverter.GetBytes(1000).Concat(User("bad1", "lost")).ToArray());
-            Until(() => console.ToString().Contains("invalid length"));
-            // A packet that throws leaves the next one aligned.
-            stream.Write(Frame(61, 5).Concat(User("bad2", "found")).ToArray());
-            Until(() => Multiplayer.clientNames.ContainsKey("bad2"));
-            Assert.Equal("found", Multiplayer.clientNames["bad2"]);
-            Assert.False(Multiplayer.clientNames.ContainsKey("bad1"));
-        }
-        finally
-        {
-            listener.Stop();
-        }
+        // A bad length drops the rest of its chunk.
+        stream.Write(BitConverter.GetBytes(1000).Concat(User("bad1", "lost")).ToArray());
+        Until(() => console.ToString().Contains("invalid length"));
+        // A packet that throws leaves the next one aligned.
+        stream.Write(Frame(61, 5).Concat(User("bad2", "found")).ToArray());
+        Until(() => Multiplayer.clientNames.ContainsKey("bad2"));
+        Assert.Equal("found", Multiplayer.clientNames["bad2"]);
+        Assert.False(Multiplayer.clientNames.ContainsKey("bad1"));
     }
 }
