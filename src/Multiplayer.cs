@@ -22,6 +22,7 @@ public class Multiplayer : MonoBehaviour
     private NetworkStream stream;
     private byte[] buffer = new byte[8192];
     private readonly ConcurrentQueue<byte[]> receivedMessages = new ConcurrentQueue<byte[]>();
+    private byte[] partial = new byte[0]; // the start of a packet that the last chunk cut off
 
     private bool _connected = false;
     private bool _ready = false; // i am ready
@@ -93,33 +94,43 @@ public class Multiplayer : MonoBehaviour
 
     /// <summary>
     /// Drains everything the receive task queued since the last frame; each chunk may hold several
-    /// packets, each framed as a 4-byte little-endian length followed by that many payload bytes.
+    /// packets, each framed as a 4-byte little-endian length followed by that many payload bytes,
+    /// and a packet may be cut across two chunks.
     /// </summary>
     private void Update()
     {
         // Process received messages on the main thread
-        while (receivedMessages.TryDequeue(out var message))
+        while (receivedMessages.TryDequeue(out var chunk))
         {
+            var message = new byte[partial.Length + chunk.Length];
+            partial.CopyTo(message, 0);
+            chunk.CopyTo(message, partial.Length);
+            partial = new byte[0];
             var en = message.GetEnumerator();
             int offset = 0;
             while (en.MoveNext())
             {
-                // Needs at least 4 bytes left for the length prefix, otherwise the rest of this
-                // chunk is dropped.
+                // With less than the 4-byte length prefix left, the rest waits for the next chunk.
                 if (message.Length - offset < 4)
                 {
-                    Debug.LogWarning("Received a truncated packet header.");
+                    partial = GetRange(ref message, offset, message.Length - 1);
                     break;
                 }
                 // The enumerator already sits on the first length byte after MoveNext, so the
                 // inclusive read takes that byte plus the next three.
                 var endPoint = BitConverter.ToInt32(GetRangeFromEnumeratorInclusive(ref en, 4));
                 offset += 4;
-                // A length of zero or one running past the end of the chunk abandons the rest of
-                // the chunk, since the next boundary can no longer be found.
-                if (endPoint < 1 || endPoint > message.Length - offset)
+                // A length below one abandons the rest of the chunk, since the next boundary can no
+                // longer be found.
+                if (endPoint < 1)
                 {
                     Debug.LogWarning("Received a packet with an invalid length: " + endPoint);
+                    break;
+                }
+                // A payload running past the end of the chunk waits, with its prefix, for the next.
+                if (endPoint > message.Length - offset)
+                {
+                    partial = GetRange(ref message, offset - 4, message.Length - 1);
                     break;
                 }
                 // Offset is advanced before parsing, so a payload that throws below still leaves
@@ -316,6 +327,7 @@ public class Multiplayer : MonoBehaviour
             // Port is fixed at 6062; connect failures land in the catch below.
             await client.ConnectAsync(this.targetIP, 6062); // Connect to server
             stream = client.GetStream();
+            partial = new byte[0]; // nothing left over from an earlier connection
             _connected = true;
             Debug.Log("Connected to Server!");
 
@@ -327,6 +339,7 @@ public class Multiplayer : MonoBehaviour
         catch (Exception e)
         {
             Debug.LogError("Exception: " + e.Message);
+            client?.Close();
         }
     }
 
@@ -354,6 +367,7 @@ public class Multiplayer : MonoBehaviour
                 {
                     Debug.Log("Server has disconnected.");
                     _connected = false;
+                    client.Close();
                     break;
                 }
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 using static Play;
@@ -116,8 +117,16 @@ public class MultiplayerTests : IDisposable
         NetworkStream stream = AcceptTheGame();
         byte[] User(string id, string name) => Frame(GameServer.Packet(202, GameServer.Text(id), GameServer.Text(name)));
 
-        // A bad length drops the rest of its chunk.
-        stream.Write(BitConverter.GetBytes(1000).Concat(User("bad1", "lost")).ToArray());
+        // A packet cut across reads, in its length and in its payload, is joined again.
+        foreach (byte[] part in User("split", "whole").Chunk(3))
+        {
+            stream.Write(part);
+            Thread.Sleep(20);
+            Frames(1);
+        }
+        Until(() => Multiplayer.clientNames.ContainsKey("split"));
+        // A length of zero drops the rest of its chunk.
+        stream.Write(BitConverter.GetBytes(0).Concat(User("bad1", "lost")).ToArray());
         Until(() => console.ToString().Contains("invalid length"));
         // A packet that throws leaves the next one aligned.
         stream.Write(Frame(61, 5).Concat(User("bad2", "found")).ToArray());
