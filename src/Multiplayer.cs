@@ -149,8 +149,8 @@ public class Multiplayer : MonoBehaviour
                                 Debug.LogWarning("Server is not satisfied.");
                                 // Reason text is length-prefixed: byte 1 is the length n, the text
                                 // spans bytes 2..n+1.
-                                var strmsg = msg[1];
-                                Debug.LogWarning(Encoding.UTF8.GetString(GetRange(ref msg, 2, strmsg + 1)));
+                                var reasonLength = msg[1];
+                                Debug.LogWarning(Encoding.UTF8.GetString(GetRange(ref msg, 2, reasonLength + 1)));
                                 client.Close();
                                 break;
                             }
@@ -188,17 +188,17 @@ public class Multiplayer : MonoBehaviour
                                 int index = 0;
                                 for (int i = 0; i < usersOnline; i++)
                                 {
-                                    var clientsum = msg[index + 5];
-                                    string clientid = Encoding.UTF8.GetString(GetRange(ref msg, index + 6, index + 5 + clientsum));
-                                    var nr = index + 6 + clientsum;
-                                    var namesum = msg[nr];
-                                    string name = Encoding.UTF8.GetString(GetRange(ref msg, nr + 1, nr + namesum));
+                                    var idLength = msg[index + 5];
+                                    string clientId = Encoding.UTF8.GetString(GetRange(ref msg, index + 6, index + 5 + idLength));
+                                    var nameIndex = index + 6 + idLength;
+                                    var nameLength = msg[nameIndex];
+                                    string name = Encoding.UTF8.GetString(GetRange(ref msg, nameIndex + 1, nameIndex + nameLength));
                                     // Skips both strings plus their two length bytes, e.g. id of 3
                                     // and name of 4 advances by 9.
-                                    index += clientsum + namesum + 2;
+                                    index += idLength + nameLength + 2;
 
                                     // TryAdd keeps the first name seen for an id.
-                                    clientNames.TryAdd(clientid, name);
+                                    clientNames.TryAdd(clientId, name);
                                 }
                                 // Position sends in Update start only once this is set.
                                 _ready = true;
@@ -207,50 +207,48 @@ public class Multiplayer : MonoBehaviour
                         case 202:
                             {
                                 Debug.Log("Received a new connected username.");
-                                var clientSum = msg[1];
-                                string clientId = Encoding.UTF8.GetString(GetRange(ref msg, 2, 1 + clientSum));
-                                var nr = 2 + clientSum;
-                                var nameSum = msg[nr];
-                                string name = Encoding.UTF8.GetString(GetRange(ref msg, nr + 1, nr + nameSum));
+                                var idLength = msg[1];
+                                string clientId = Encoding.UTF8.GetString(GetRange(ref msg, 2, 1 + idLength));
+                                var nameIndex = 2 + idLength;
+                                var nameLength = msg[nameIndex];
+                                string name = Encoding.UTF8.GetString(GetRange(ref msg, nameIndex + 1, nameIndex + nameLength));
 
                                 clientNames.TryAdd(clientId, name);
 
                                 _ready = true;
                                 break;
                             }
-                        // Here the local named clientId is the id's length and clientSum is the id
-                        // string itself.
                         case 77:
                             {
-                                var clientId = msg[1];
-                                string clientSum = Encoding.UTF8.GetString(GetRange(ref msg, 2, clientId + 1));
+                                var idLength = msg[1];
+                                string clientId = Encoding.UTF8.GetString(GetRange(ref msg, 2, idLength + 1));
 
-                                Debug.Log("Client ID " + clientSum + " disconnected.");
+                                Debug.Log("Client ID " + clientId + " disconnected.");
                                 
                                 // find and remove this client from the list
 
-                                clientNames.Remove(clientSum);
-                                MPRenderer.RemoveClient(clientSum);
+                                clientNames.Remove(clientId);
+                                MPRenderer.RemoveClient(clientId);
                                 break;
                             }
                         case 61:
                             {
-                                var clientId = msg[1];
-                                string clientSum = Encoding.UTF8.GetString(GetRange(ref msg, 2, clientId + 1));
+                                var idLength = msg[1];
+                                string clientId = Encoding.UTF8.GetString(GetRange(ref msg, 2, idLength + 1));
                                 // After the id come three 4-byte floats: x, y, then vertical
                                 // velocity; for an id of length 3 they start at bytes 5, 9 and 13.
-                                float xpos = BitConverter.ToSingle(GetRange(ref msg, clientId + 2, clientId + 5)),
-                                    ypos = BitConverter.ToSingle(GetRange(ref msg, clientId + 6, clientId + 9)),
-                                    velY = BitConverter.ToSingle(GetRange(ref msg, clientId + 10, clientId + 13));
+                                float xpos = BitConverter.ToSingle(GetRange(ref msg, idLength + 2, idLength + 5)),
+                                    ypos = BitConverter.ToSingle(GetRange(ref msg, idLength + 6, idLength + 9)),
+                                    velY = BitConverter.ToSingle(GetRange(ref msg, idLength + 10, idLength + 13));
 
                                 // Four flag bytes follow the floats; only the value 1 counts as
                                 // true.
-                                bool airborne = msg[clientId + 14] == 1;
-                                bool landed = msg[clientId + 15] == 1;
-                                bool emoted = msg[clientId + 16] == 1;
-                                bool jumped = msg[clientId + 17] == 1;
+                                bool airborne = msg[idLength + 14] == 1;
+                                bool landed = msg[idLength + 15] == 1;
+                                bool emoted = msg[idLength + 16] == 1;
+                                bool jumped = msg[idLength + 17] == 1;
 
-                                MPRenderer.WriteData(clientSum, new MPData
+                                MPRenderer.WriteData(clientId, new MPData
                                     {
                                         position = new Vector2(xpos, ypos), velocityY = velY,
                                         airborne = airborne, landed = landed, emoted = emoted, jumped = jumped
@@ -260,16 +258,16 @@ public class Multiplayer : MonoBehaviour
                             }
                         case 63:
                             {
-                                var clientId = msg[1];
-                                string clientSum = Encoding.UTF8.GetString(GetRange(ref msg, 2, clientId + 1));
-                                float xpos = BitConverter.ToSingle(GetRange(ref msg, clientId + 2, clientId + 5)),
-                                    ypos = BitConverter.ToSingle(GetRange(ref msg, clientId + 6, clientId + 9));
+                                var idLength = msg[1];
+                                string clientId = Encoding.UTF8.GetString(GetRange(ref msg, 2, idLength + 1));
+                                float xpos = BitConverter.ToSingle(GetRange(ref msg, idLength + 2, idLength + 5)),
+                                    ypos = BitConverter.ToSingle(GetRange(ref msg, idLength + 6, idLength + 9));
 
                                 // One flag byte after the two floats chooses whether the remote
                                 // death plays its sound.
-                                bool shouldPlayDeathSound = (GetRange(ref msg, clientId + 10, clientId + 10))[0] == 1;
+                                bool shouldPlayDeathSound = msg[idLength + 10] == 1;
 
-                                MPRenderer.KillPlayer(clientSum, xpos, ypos, shouldPlayDeathSound);
+                                MPRenderer.KillPlayer(clientId, xpos, ypos, shouldPlayDeathSound);
                                 break;
                             }
                         default: break;
@@ -343,7 +341,7 @@ public class Multiplayer : MonoBehaviour
         }
     }
 
-    private static byte[] GetRangeFromEnumerator(ref System.Collections.Generic.IEnumerator<byte> enumerator, int count)
+    private static byte[] GetRangeFromEnumerator(ref IEnumerator<byte> enumerator, int count)
     {
         var arr = new byte[count];
         for (int i = 0; i < count; i++)
