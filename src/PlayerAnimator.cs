@@ -84,8 +84,8 @@ public class PlayerAnimator : MonoBehaviour
 
         // Outline thickness is divided by the axis scale so the outline keeps the same world
         // thickness after squashing.
-        float TrueOutlineConstant = outlineConstant / y;
-        float FalseOutlineConstant = outlineConstant / x;
+        float horizontalThickness = outlineConstant / y;
+        float verticalThickness = outlineConstant / x;
 
         // Shifts the body so its bottom stays at a fixed level while its height changes.
         PlayerBody.localPosition = new Vector2(0f, (y-1f)/2f);
@@ -99,26 +99,26 @@ public class PlayerAnimator : MonoBehaviour
         for (int i = 0; i < 4; i++)
         {
             Transform out_t = PlayerOutlines[i];
-            bool useTrue = i%2 == 0;
-            float _Constant = useTrue ? TrueOutlineConstant : FalseOutlineConstant;
+            bool horizontal = i%2 == 0;
+            float thickness = horizontal ? horizontalThickness : verticalThickness;
             float offset = 0.5f;
 
             // i%3 > 0 for i = 1 and 2, so outlines 0 and 1 sit on the positive side and 2 and 3 on
             // the negative; even indices are the horizontal edges.
             if (i%3 > 0)
             {
-                _Constant = -_Constant;
+                thickness = -thickness;
                 offset = -offset;
             }
 
-            if (useTrue)
+            if (horizontal)
             {
-                out_t.localPosition = new Vector3(0, offset - (_Constant / 2), 0f);
-                out_t.localScale = new Vector3(1, _Constant, 1);
+                out_t.localPosition = new Vector3(0, offset - (thickness / 2), 0f);
+                out_t.localScale = new Vector3(1, thickness, 1);
             } else
             {
-                out_t.localPosition = new Vector3(offset - (_Constant / 2), 0f, 0f);
-                out_t.localScale = new Vector3(_Constant, 1, 1);
+                out_t.localPosition = new Vector3(offset - (thickness / 2), 0f, 0f);
+                out_t.localScale = new Vector3(thickness, 1, 1);
             }
         }
     }
