@@ -86,11 +86,11 @@ public class PlayerScript : MonoBehaviour
             {
                 // Floor Check
 
-                var _Result = smartFindFloor(position);
-                if (_Result.HasValue)
+                var floorResult = smartFindFloor(position);
+                if (floorResult.HasValue)
                 {
                     PlaySoundPitched(Effects[1], 0.1f);
-                    RaycastHit2D floorFind = _Result.Value;
+                    RaycastHit2D floorFind = floorResult.Value;
                     Airborne = false;
                     finallanded = true;
                     CoyoteUsed = false;
@@ -245,14 +245,12 @@ public class PlayerScript : MonoBehaviour
     {
         // A zero-distance cast just tests overlap; the box is half the collider size, so edge
         // contact does not count.
-        RaycastHit2D Hit = Physics2D.BoxCast(transform.position, self.size/2f, 0f, Vector2.zero, 0f, LayerMask.GetMask(name));
-        return Hit;
+        return Physics2D.BoxCast(transform.position, self.size/2f, 0f, Vector2.zero, 0f, LayerMask.GetMask(name));
     }
 
     private RaycastHit2D[] BoxCheckLayerAll(string name)
     {
-        RaycastHit2D[] Hit = Physics2D.BoxCastAll(transform.position, self.size/2f, 0f, Vector2.zero, 0f, LayerMask.GetMask(name));
-        return Hit;
+        return Physics2D.BoxCastAll(transform.position, self.size/2f, 0f, Vector2.zero, 0f, LayerMask.GetMask(name));
     }
 
     private RaycastHit2D? smartFindFloor(Vector2 pos)
